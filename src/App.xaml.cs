@@ -2,7 +2,7 @@ using PrisaTo.Common;
 using PrisaTo.Module;
 using PrisaTo.Services;
 using PrisaTo.ViewModels;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System;
 using System.Globalization;
 using System.IO;

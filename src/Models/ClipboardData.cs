@@ -1,5 +1,4 @@
 using PrisaTo.Properties;
-using PrisaTo.App;
 using PrisaTo.Common;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System;

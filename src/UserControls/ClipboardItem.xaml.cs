@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using PrisaTo.ViewModels;
 
 namespace PrisaTo.UserControls
@@ -72,6 +73,19 @@ namespace PrisaTo.UserControls
                 }
             }
             OptionsToggle.IsChecked = false;
+        }
+
+        /// <summary>
+        /// Walks up the visual tree to the nearest T, or null when there is none.
+        /// </summary>
+        private static T? FindParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            var parent = VisualTreeHelper.GetParent(child);
+            while (parent != null && parent is not T)
+            {
+                parent = VisualTreeHelper.GetParent(parent);
+            }
+            return parent as T;
         }
     }
 }
