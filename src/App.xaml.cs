@@ -221,6 +221,9 @@ namespace PrisaTo
                 var trayIcon = (TaskbarIcon)Resources["TrayIcon"];
 
                 trayVM.TrayIcon = trayIcon;
+                // A TaskbarIcon kept in resources is never loaded into a tree, so it appears only
+                // when created here.
+                trayIcon.ForceCreate(false);
                 // With PlacementMode.Absolute and no offsets set, the menu opens at the mouse
                 // position when the tray icon is right-clicked.
                 trayVM.TrayIcon.TrayRightMouseUp += (s, args) =>
@@ -432,6 +435,15 @@ namespace PrisaTo
                         isSilentMode = true;
                         break;
                     case "--uninstall":
+                        // The toggle goes off too, or OnExit's SaveSettings would write the
+                        // startup entry back.
+                        foreach (var toggle in AppConfig.Instance.SettingsToggles)
+                        {
+                            if (toggle.RegistryKey == "AutoRunOnStartup")
+                            {
+                                toggle.IsEnabled = false;
+                            }
+                        }
                         RegistryHelper.SetAutoRunOnStartup(false);
                         // This returns before a MainWindow is created, so the MainWindow.IsVisible
                         // call in OnStartup would hit a null MainWindow. That exception is caught

@@ -79,7 +79,7 @@ namespace PrisaTo
 
         protected override void OnClosed(EventArgs e)
         {
-            (DataContext as ClipboardViewModel)?.CancelFavoritesLoading();
+            (ClipboardView.DataContext as ClipboardViewModel)?.CancelFavoritesLoading();
 
             _dispatcher.UnregisterHandler(ClipboardService.Instance);
             _dispatcher?.Dispose();

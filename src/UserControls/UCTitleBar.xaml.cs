@@ -36,8 +36,12 @@ namespace PrisaTo.UserControls
             Application.Current.MainWindow.Hide();
         }
 
+        /// <summary>
+        /// The window has no system chrome, so the header drags it.
+        /// </summary>
         private void rctHeader_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            Window.GetWindow(this)?.DragMove();
         }
     }
 }

@@ -58,6 +58,13 @@ namespace PrisaTo.ViewModels
         [RelayCommand]
         private void SaveSettings()
         {
+            // Two entries on one hotkey would leave one of them silently dead, so nothing is saved.
+            if (HotkeyManager.DuplicateHotkey(FrequentPhrases, SettingsHotkeys, out var duplicateHotkeys))
+            {
+                MessageDialog.Show(Properties.Resources.PrisaTo, Properties.Resources.HotkeyDuplicateMsg, string.Join("\n", duplicateHotkeys), Properties.Resources.Ok, _owner);
+                return;
+            }
+
             try
             {
                 // 자주 사용하는 문구
