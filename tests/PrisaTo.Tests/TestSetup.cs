@@ -19,6 +19,5 @@ internal static class TestSetup
         var folder = Path.Combine(Path.GetTempPath(), "PrisaTo.Tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
-        Environment.SetEnvironmentVariable("APPDATA", folder);
     }
 }
