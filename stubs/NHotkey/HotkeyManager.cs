@@ -31,8 +31,8 @@ namespace NHotkey.Wpf
 
         private HotkeyManager()
         {
-            // A message-only window (parent HWND_MESSAGE) receives WM_HOTKEY without ever showing.
-            _source = new HwndSource(new HwndSourceParameters("HotkeyManager") { ParentWindow = new IntPtr(-3) });
+            // A window without WS_VISIBLE receives WM_HOTKEY without ever showing.
+            _source = new HwndSource(0, 0, 0, 0, 0, "HotkeyManager", IntPtr.Zero);
             _source.AddHook(WndProc);
         }
 
