@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace PrisaTo.Common;
@@ -37,10 +36,13 @@ public static class PathHelper
     /// </summary>
     public static string GetAppExecutablePath() => AppContext.BaseDirectory;
 
+    /// <summary>
+    /// SHA-256 of the UTF-8 text, in base64, as ImageHelper hashes its streams.
+    /// </summary>
     public static string GetTextHash(string text)
     {
-        using var sha256 = SHA256.Create();
-        return Convert.ToBase64String(sha256.ComputeHash(Encoding.UTF8.GetBytes(text)));
+        using var ms = new MemoryStream(Encoding.UTF8.GetBytes(text));
+        return ImageHelper.GetMemoryStreamHash(ms);
     }
 
     /// <summary>

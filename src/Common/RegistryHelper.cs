@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using PrisaTo.Models;
 using System;
 using System.Collections.ObjectModel;
-using System.Linq;
 
 namespace PrisaTo.Common;
 
@@ -139,13 +138,13 @@ public static class RegistryHelper
     public static void SaveFrequentPhrases(ObservableCollection<PhraseHotkey> phrases)
     {
         int n = 0;
-        foreach (var phrase in phrases.ToList())
+        foreach (var phrase in phrases)
         {
             n++;
             phrase.RegPhrase = $"FrequentPhraseText{n}";
             phrase.RegHotkey = $"FrequentPhraseHotkey{n}";
-            SetRegStringFromCurrentUser(AppPaths.APP_REGISTRY_CONFIG, phrase.RegPhrase, phrase.PhraseData ?? string.Empty);
-            SetRegStringFromCurrentUser(AppPaths.APP_REGISTRY_CONFIG, phrase.RegHotkey, phrase.HotkeyData ?? string.Empty);
+            SetRegStringFromCurrentUser(AppPaths.APP_REGISTRY_CONFIG, phrase.RegPhrase, phrase.PhraseData);
+            SetRegStringFromCurrentUser(AppPaths.APP_REGISTRY_CONFIG, phrase.RegHotkey, phrase.HotkeyData);
         }
 
         while (GetRegStringFromCurrentUser(AppPaths.APP_REGISTRY_CONFIG, $"FrequentPhraseText{++n}") != null)
