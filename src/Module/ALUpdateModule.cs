@@ -4,7 +4,8 @@ using System.Runtime.InteropServices;
 namespace PrisaTo.Module
 {
     /// <summary>
-    /// Thin wrapper over the maker's native ALUpdate_x64.dll.
+    /// Thin wrapper over the maker's native ALUpdate_x64.dll. Init and CheckEULA are the licence
+    /// gate: a missing or refused DLL throws to their callers, so the program does not start.
     /// </summary>
     public class ALUpdateModule : NativeModule
     {
@@ -24,9 +25,9 @@ namespace PrisaTo.Module
         [DllImport(DLL_NAME, EntryPoint = "Exit", CharSet = CharSet.Unicode)]
         private static extern void NativeExit();
 
-        public void Init(string appName) => Call(() => NativeInit(appName), nameof(Init));
+        public void Init(string appName) => NativeInit(appName);
 
-        public void CheckEULA() => Call(NativeCheckEULA, nameof(CheckEULA));
+        public void CheckEULA() => NativeCheckEULA();
 
         public void Exit() => Call(NativeExit, nameof(Exit));
     }

@@ -4,8 +4,8 @@ namespace PrisaTo.Module
 {
     /// <summary>
     /// Base of the wrappers over the maker's native DLLs. Each DllImport goes through
-    /// NativeLibraryResolver's signature check; when a DLL is absent or refused, the call is
-    /// logged and skipped, so the program runs on without it.
+    /// NativeLibraryResolver's signature check. Calls made through Call are logged and skipped
+    /// when the DLL is absent or refused; the licence calls do not use it.
     /// </summary>
     public abstract class NativeModule
     {
