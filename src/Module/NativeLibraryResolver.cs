@@ -108,9 +108,9 @@ namespace PrisaTo.Module
                 if (string.IsNullOrEmpty(dllPath))
                 {
                     Logger.LogError($"Could not determine path for library: {libraryName}");
-                    // This also falls back to default loading when neither search directory holds
-                    // the file.
-                    return IntPtr.Zero;
+                    // Neither search directory holds the file; the default search is not tried,
+                    // as it would load an unverified copy.
+                    throw new DllNotFoundException($"Library file not found: '{libraryName}'");
                 }
 
                 // 파일 존재 확인
@@ -139,9 +139,9 @@ namespace PrisaTo.Module
                     return handle;
                 }
 
-                // TryLoad failed on a file that passed verification. Zero lets the runtime try its
-                // default search.
-                return IntPtr.Zero;
+                // TryLoad failed on a file that passed verification. The default search is not
+                // tried, as it could load a different, unverified copy.
+                throw new DllNotFoundException($"Failed to load verified library: '{dllPath}'");
             }
             catch (Exception ex)
             {

@@ -22,4 +22,11 @@ public class ALUpdateModuleTests
             File.Delete(path);
         }
     }
+
+    [Fact]
+    public void CheckEULA_ThrowsTheResolversErrorWhenTheDllIsInNeitherSearchFolder()
+    {
+        var ex = Assert.Throws<DllNotFoundException>(() => ALUpdateModule.Instance.CheckEULA());
+        Assert.Contains("Library file not found", ex.Message);
+    }
 }
