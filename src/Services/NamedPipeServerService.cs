@@ -63,7 +63,7 @@ namespace PrisaTo.Services
         /// </summary>
         public void Stop()
         {
-            if (!_isStarted || _disposed)
+            if (!_isStarted)
                 return;
 
             try
