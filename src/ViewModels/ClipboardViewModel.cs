@@ -361,7 +361,8 @@ namespace PrisaTo.ViewModels
         }
 
         /// <summary>
-        /// Updates the selection state of the specified clipboard item and moves it to the top of the list.
+        /// Updates the selection state of the specified clipboard item and moves it to the top of the list,
+        /// or of the non-favorites when it is not a favorite.
         /// </summary>
         [RelayCommand]
         private void SelectItem(ClipboardItemViewModel? item)
@@ -370,7 +371,7 @@ namespace PrisaTo.ViewModels
             if (Items is not null && Items.Contains(item))
             {
                 Items.Remove(item);
-                Items.Insert(0, item);
+                Items.Insert(item!.IsFavorite ? 0 : Items.TakeWhile(i => i.IsFavorite).Count(), item);
             }
         }
 

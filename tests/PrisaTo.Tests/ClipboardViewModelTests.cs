@@ -115,4 +115,18 @@ public class ClipboardViewModelTests
         Assert.Empty(vm.Items);
         Assert.All(items, i => Assert.False(File.Exists(i.ClipboardData.FilePath)));
     }
+
+    [Fact]
+    public async Task SelectItem_MovesANonFavoriteToTheTopOfTheNonFavorites()
+    {
+        MoveToFavorites("pinned", DateTime.Now);
+        var vm = await StartAsync();
+        var favorite = vm.Items.Single();
+        var first = Capture(vm, "first", DateTime.Now);
+        var second = Capture(vm, "second", DateTime.Now);
+
+        vm.SelectItemCommand.Execute(second);
+
+        Assert.Equal(new[] { favorite, second, first }, vm.Items);
+    }
 }
