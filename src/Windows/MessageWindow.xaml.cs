@@ -11,6 +11,7 @@ namespace PrisaTo.Windows
         public MessageWindow(string title, string message, string subMessage = "", string okText = "", string cancelText = "", Window? owner = null)
         {
             InitializeComponent();
+            Owner = owner;
             // The cancel button shows exactly when a cancel text is given.
             var vm = new MessageWindowViewModel(title, message, subMessage, !string.IsNullOrEmpty(cancelText))
             {
