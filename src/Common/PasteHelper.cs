@@ -133,10 +133,11 @@ public static class PasteHelper
                 return;
             }
 
-            // Copy phrase to clipboard
+            // Copy phrase to clipboard; on failure nothing is pasted, so stale content is not sent
             if (!Util.TrySetClipboard(phrase))
             {
                 Logger.LogDebug($@"failed");
+                return;
             }
 
             // Wait for the clipboard to be set
