@@ -23,6 +23,7 @@ namespace PrisaTo
         private const int PIPE_TIMEOUT_MS = 1000;
 
         private Mutex? _mutex;
+        private bool _ownsMutex = false;
         private NamedPipeServerService? _serverService;
         private bool _isShuttingDown = false;
         /// <summary>
@@ -107,6 +108,7 @@ namespace PrisaTo
                 // initiallyOwned is true, so when createdNew is true this thread owns the mutex.
                 // If it is false, another process holds the name and this instance must not run.
                 _mutex = new Mutex(true, MUTEX_NAME, out bool createdNew);
+                _ownsMutex = createdNew;
 
                 if (createdNew)
                 {
@@ -335,9 +337,9 @@ namespace PrisaTo
                 try
                 {
                     // OnExit runs on the UI thread, the same thread that created the mutex with
-                    // ownership. Because the mutex is reentrant, WaitOne(0) succeeds here and
-                    // raises the ownership count to two, but only one ReleaseMutex follows.
-                    mutexWasOwned = _mutex.WaitOne(0);
+                    // ownership. The mutex is reentrant, so WaitOne(0) is only tried when it is not
+                    // already owned; otherwise it would raise the count to two for one release.
+                    mutexWasOwned = _ownsMutex || _mutex.WaitOne(0);
 
                     if (mutexWasOwned)
                     {
