@@ -82,7 +82,7 @@ namespace PrisaTo.ViewModels
             if (Win) parts.Add("Win");
             if (!string.IsNullOrEmpty(SelectedKey)) parts.Add(SelectedKey);
 
-            if (parts.Count < 2)
+            if (parts.Count < 2 || string.IsNullOrEmpty(SelectedKey))
             {
                 ErrorMsg = Properties.Resources.HotkeyErrorMsg;
                 IsError = true;
