@@ -137,7 +137,10 @@ namespace PrisaTo.Models
                 if (PNG_SIZE > 4096 * 1024) // Max pixel count = 4096 * 1024
                 {
                     Logger.LogInformation($"png file size exceeds limit: {PNG_SIZE} bytes (max {4096 * 1024} bytes)");
-                    // The caller must handle null, which means the image was not cached.
+                    // The caller must handle null, which means the image was not cached; the empty
+                    // file just created is removed.
+                    fileStream.Dispose();
+                    File.Delete(filePath);
                     return null;
                 }
                 encoder.Save(fileStream);
