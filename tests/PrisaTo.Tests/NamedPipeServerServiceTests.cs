@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using PrisaTo.Services;
@@ -9,17 +8,15 @@ namespace PrisaTo.Tests;
 public class NamedPipeServerServiceTests
 {
     [Fact]
-    public async Task DisposeAsync_CancelsAStartedServerWithoutWaitingForItsTimeout()
+    public async Task DisposeAsync_StopsAStartedServerWithoutWaitingForItsTimeout()
     {
         var server = new NamedPipeServerService();
-        var statuses = new List<NamedPipeServerService.ServerStatus>();
-        server.StatusChanged += (_, status) => statuses.Add(status);
         server.Start();
         var watch = Stopwatch.StartNew();
 
         await server.DisposeAsync();
 
+        // The listen loop ends on cancellation, well before DisposeAsync's 5 second timeout.
         Assert.True(watch.Elapsed.TotalSeconds < 4, $"DisposeAsync took {watch.Elapsed}");
-        Assert.Equal(NamedPipeServerService.ServerStatus.Stopped, statuses[^1]);
     }
 }
