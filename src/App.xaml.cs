@@ -132,9 +132,8 @@ namespace PrisaTo
         {
             try
             {
-                // The pipe is write-only from this side. The name must match the one
-                // NamedPipeServerService listens on.
-                using var pipeClient = new NamedPipeClientStream(".", "PrisaToPipe", PipeDirection.Out);
+                // The pipe is write-only from this side.
+                using var pipeClient = new NamedPipeClientStream(".", NamedPipeServerService.PipeName, PipeDirection.Out);
                 using var cancellationTokenSource = new CancellationTokenSource(PIPE_TIMEOUT_MS);
 
                 // The token cancels after PIPE_TIMEOUT_MS (1000 ms). Wait() then throws an

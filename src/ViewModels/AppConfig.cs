@@ -59,7 +59,7 @@ namespace PrisaTo.ViewModels
         public void SetLastTrayBalloonDate(string date)
         {
             _lastTrayBalloonDate = date;
-            RegistryHelper.SetRegStringFromCurrentUser("Software\\DrariLix\\PrisaTo", "LastTrayBalloonDate", _lastTrayBalloonDate);
+            RegistryHelper.SetRegStringFromCurrentUser(AppPaths.APP_REGISTRY_PATH, "LastTrayBalloonDate", _lastTrayBalloonDate);
         }
 
 
@@ -72,7 +72,7 @@ namespace PrisaTo.ViewModels
             {
                 // The defaults must be filled in before the registry loads, so any entry the
                 // registry lacks keeps its default text and hotkey.
-                _lastTrayBalloonDate = RegistryHelper.GetRegStringFromCurrentUser("Software\\DrariLix\\PrisaTo", "LastTrayBalloonDate");
+                _lastTrayBalloonDate = RegistryHelper.GetRegStringFromCurrentUser(AppPaths.APP_REGISTRY_PATH, "LastTrayBalloonDate");
 
                 // 기본값을 먼저 설정
                 SetDefaultFrequentPhrases();
@@ -104,7 +104,7 @@ namespace PrisaTo.ViewModels
             {
                 // HistoryCount is written to the Config subkey, while the tray balloon date is
                 // kept under the parent key.
-                RegistryHelper.SetRegIntFromCurrentUser("Software\\DrariLix\\PrisaTo\\Config", "HistoryCount", HistoryCount);
+                RegistryHelper.SetRegIntFromCurrentUser(AppPaths.APP_REGISTRY_CONFIG, "HistoryCount", HistoryCount);
                 RegistryHelper.SaveFrequentPhrases(FrequentPhrases ??= new());
                 RegistryHelper.SaveSettingsHotkey(SettingsHotkeys ??= new());
                 RegistryHelper.SaveSettingsToggle(SettingsToggles ??= new());
