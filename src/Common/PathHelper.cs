@@ -56,11 +56,11 @@ public static class PathHelper
     /// <summary>
     /// A new path in the cache folder for the current time, or null when none can be made.
     /// </summary>
-    public static string? GenerateICachePath(string hash, string ext)
+    public static string? GenerateCachePath(string hash, string ext)
     {
         try
         {
-            return Path.Combine(GetCacheFolder(), GenerateICachePath(hash, DateTime.Now, ext));
+            return Path.Combine(GetCacheFolder(), GenerateCachePath(hash, DateTime.Now, ext));
         }
         catch (Exception ex)
         {
@@ -72,7 +72,7 @@ public static class PathHelper
     /// <summary>
     /// The file name for that time; the extension may be given with or without its dot.
     /// </summary>
-    public static string GenerateICachePath(string hash, DateTime time, string ext)
+    public static string GenerateCachePath(string hash, DateTime time, string ext)
     {
         return $"{hash}_{time.ToString(TIME_FORMAT, CultureInfo.InvariantCulture)}.{ext.TrimStart('.')}";
     }

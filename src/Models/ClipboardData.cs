@@ -79,10 +79,10 @@ namespace PrisaTo.Models
 
             // 파일명 생성
             string base64HashFileName = PathHelper.ToFileNameSafeBase64Hash(hash);
-            string? filePath = PathHelper.GenerateICachePath(base64HashFileName, "txt");
+            string? filePath = PathHelper.GenerateCachePath(base64HashFileName, "txt");
             if (filePath == null)
                 throw new InvalidOperationException("Failed to create file path.");
-            // Forces a .txt extension whatever extension GenerateICachePath returned.
+            // Forces a .txt extension whatever extension GenerateCachePath returned.
             filePath = Path.ChangeExtension(filePath, ".txt");
 
             // 텍스트 파일 저장
@@ -121,7 +121,7 @@ namespace PrisaTo.Models
 
             // 파일명 생성
             string base64HashFileName = PathHelper.ToFileNameSafeBase64Hash(hash);
-            string? filePath = PathHelper.GenerateICachePath(base64HashFileName, "png");
+            string? filePath = PathHelper.GenerateCachePath(base64HashFileName, "png");
             if (filePath == null)
                 throw new InvalidOperationException("Failed to create file path.");
 
@@ -133,10 +133,10 @@ namespace PrisaTo.Models
                 BitmapFrame frame = encoder.Frames[0];
                 // This is a pixel count, not bytes. For example, 2048x2048 = 4,194,304 equals the
                 // limit and is saved, while 4096x1025 exceeds it.
-                int PNG_SIZE = frame.PixelWidth * frame.PixelHeight;
-                if (PNG_SIZE > 4096 * 1024) // Max pixel count = 4096 * 1024
+                int pixelCount = frame.PixelWidth * frame.PixelHeight;
+                if (pixelCount > 4096 * 1024) // Max pixel count = 4096 * 1024
                 {
-                    Logger.LogInformation($"png file size exceeds limit: {PNG_SIZE} bytes (max {4096 * 1024} bytes)");
+                    Logger.LogInformation($"png file size exceeds limit: {pixelCount} bytes (max {4096 * 1024} bytes)");
                     // The caller must handle null, which means the image was not cached; the empty
                     // file just created is removed.
                     fileStream.Dispose();

@@ -133,7 +133,7 @@ namespace PrisaTo.ViewModels
             (SettingsHotkeys ??= new()).Clear();
             // The action is built here once, so the hotkey's behaviour is fixed at construction
             // from its registry key.
-            SettingsHotkeys.Add(new SettingsHotkey("ShowPopupHotkey", Resources.ShowPopupHotkey, "Ctrl+Shift+E", ExecuteSettingsHotkeyAction("ShowPopupHotkey")));
+            SettingsHotkeys.Add(new SettingsHotkey("ShowPopupHotkey", Resources.ShowPopupHotkey, "Ctrl+Shift+E", CreateSettingsHotkeyAction("ShowPopupHotkey")));
         }
         private void SetDefaultSettingsToggles()
         {
@@ -194,10 +194,10 @@ namespace PrisaTo.ViewModels
         }
 
         /// <summary>
-        /// 설정 단축키 액션 실행
+        /// 설정 단축키 액션 생성
         /// </summary>
         /// <param name="settingRegKey">단축키 레지스트리 키</param>
-        private static Action ExecuteSettingsHotkeyAction(string settingRegKey)
+        private static Action CreateSettingsHotkeyAction(string settingRegKey)
         {
             Action action = () => { };
 

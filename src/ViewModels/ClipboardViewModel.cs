@@ -505,9 +505,9 @@ namespace PrisaTo.ViewModels
             }
         }
 
-        public void SetClipboardData(ClipboardData? SelectedItem)
+        public void SetClipboardData(ClipboardData? item)
         {
-            if (SelectedItem is null)
+            if (item is null)
                 return;
 
             bool success = false;
@@ -520,11 +520,11 @@ namespace PrisaTo.ViewModels
                 {
                     // 1) Text
                     // Empty the text is not allowed. SetText < Image
-                    if (SelectedItem.IsText)
+                    if (item.IsText)
                     {
-                        if (!string.IsNullOrEmpty(SelectedItem.FilePath) && File.Exists(SelectedItem.FilePath))
+                        if (!string.IsNullOrEmpty(item.FilePath) && File.Exists(item.FilePath))
                         {
-                            var fullText = GetFullTextFromFile(SelectedItem);
+                            var fullText = GetFullTextFromFile(item);
                             if (!string.IsNullOrEmpty(fullText))
                             {
                                 // Empty text is never set. This also covers a text file that has
@@ -535,16 +535,16 @@ namespace PrisaTo.ViewModels
                         }
                     }
                     // 2) Image
-                    else if (SelectedItem.ClipboardType == ClipboardData.Type.Image)
+                    else if (item.ClipboardType == ClipboardData.Type.Image)
                     {
                         // Memory bitmap has problems
                         // It does not allow copying, and it does not support clipboards
-                        if (!string.IsNullOrEmpty(SelectedItem.FilePath) && File.Exists(SelectedItem.FilePath))
+                        if (!string.IsNullOrEmpty(item.FilePath) && File.Exists(item.FilePath))
                         {
                             // SetDataObject with copy set to true places the data on the system
                             // clipboard, so disposing the bitmap at the end of this scope leaves
                             // the copied data in place.
-                            using var bmp = (System.Drawing.Bitmap)System.Drawing.Image.FromFile(SelectedItem.FilePath);
+                            using var bmp = (System.Drawing.Bitmap)System.Drawing.Image.FromFile(item.FilePath);
                             Clipboard.SetDataObject(bmp, true);
                             success = true;
                         }
@@ -659,7 +659,7 @@ namespace PrisaTo.ViewModels
                         // The file name encodes the hash and the timestamp, so a refreshed
                         // timestamp needs a rename. The favorites loader parses the hash back out
                         // of the name.
-                        var newFileName = PathHelper.GenerateICachePath(hash, item.Timestamp, Path.GetExtension(item.FilePath));
+                        var newFileName = PathHelper.GenerateCachePath(hash, item.Timestamp, Path.GetExtension(item.FilePath));
                         var newPath = Path.Combine(directory, newFileName);
 
                         // The file is moved only when the name actually changes. If the move
@@ -889,9 +889,9 @@ namespace PrisaTo.ViewModels
         {
             if (item is null || Items is null) return;
 
-            string CachePath = PathHelper.GetFavoriteDirectory(true);
+            string favoriteFolder = PathHelper.GetFavoriteDirectory(true);
 
-            if (!Directory.Exists(CachePath))
+            if (!Directory.Exists(favoriteFolder))
                 return;
 
             // A null FilePath is treated as empty so the existence check below can skip the move.

@@ -17,7 +17,7 @@ namespace PrisaTo.ViewModels
         /// registered as "Settings_" plus this name.
         /// </summary>
         private string RegistryKey { get; }
-        private Action ActionName { get; }
+        private Action HotkeyAction { get; }
         private string OriginalHotkey { get; } // 기존 설정단축키
 
         // 사용자가 반환받을 값
@@ -46,7 +46,7 @@ namespace PrisaTo.ViewModels
         public HotkeyEditorViewModel(SettingsHotkey settings)
         {
             RegistryKey = settings.RegistryKey;
-            ActionName = settings.Action;
+            HotkeyAction = settings.Action;
             OriginalHotkey = settings.Hotkey;
 
             foreach (var key in settings.HotkeyParts)
@@ -105,7 +105,7 @@ namespace PrisaTo.ViewModels
 
             // 변경한 경우..
             // 새로 등록
-            if (HotkeyManager.RegisterHotkey(RegistryKey, NewHotkey, ActionName))
+            if (HotkeyManager.RegisterHotkey(RegistryKey, NewHotkey, HotkeyAction))
             {
                 // 기존 등록 해제
                 HotkeyManager.UnregisterHotkey(RegistryKey);
@@ -115,7 +115,7 @@ namespace PrisaTo.ViewModels
                 HotkeyManager.UnregisterHotkey(settingRegistryKey);
 
                 // 설정 단축키 재등록 및 저장
-                HotkeyManager.RegisterHotkey(settingRegistryKey, NewHotkey, ActionName);
+                HotkeyManager.RegisterHotkey(settingRegistryKey, NewHotkey, HotkeyAction);
 
                 // Only an entry already in AppConfig is updated and saved; with no match the
                 // hotkey is registered but not stored, yet the dialog still closes with true.
