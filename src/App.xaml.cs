@@ -288,7 +288,7 @@ namespace PrisaTo
                     _serverService.MessageReceived -= OnPipeMessageReceived;
                     // The returned task is not awaited, so disposal may still be running when
                     // shutdown continues.
-                    var disposeTask = _serverService.DisposeAsync();
+                    _ = _serverService.DisposeAsync();
                 }
                 catch (OperationCanceledException)
                 {

@@ -169,7 +169,7 @@ public static class HotkeyManager
             {
                 // Reference comparison skips only the item itself, so two separate objects with
                 // equal values still count as duplicates.
-                var otherPhrases = phrases.Where(p => (object)p != (object)phrase && !string.IsNullOrEmpty(p.HotkeyData)).ToList();
+                var otherPhrases = phrases.Where(p => p != phrase && !string.IsNullOrEmpty(p.HotkeyData)).ToList();
                 foreach (var otherPhrase in otherPhrases)
                 {
                     if (phrase.HotkeyData.Equals(otherPhrase.HotkeyData, StringComparison.OrdinalIgnoreCase))
@@ -186,7 +186,7 @@ public static class HotkeyManager
         {
             if (!string.IsNullOrEmpty(setting.Hotkey))
             {
-                var otherSettings = settings.Where(s => (object)s != (object)setting && !string.IsNullOrEmpty(s.Hotkey)).ToList();
+                var otherSettings = settings.Where(s => s != setting && !string.IsNullOrEmpty(s.Hotkey)).ToList();
                 foreach (var otherSetting in otherSettings)
                 {
                     if (setting.Hotkey.Equals(otherSetting.Hotkey, StringComparison.OrdinalIgnoreCase))

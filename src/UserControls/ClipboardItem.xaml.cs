@@ -24,7 +24,7 @@ namespace PrisaTo.UserControls
                 var lb = FindParent<ListBox>(this);
                 // The list box's DataContext is the ClipboardViewModel; if it is not found, the
                 // click does nothing.
-                var vm = (lb as FrameworkElement)?.DataContext as ClipboardViewModel;
+                var vm = lb?.DataContext as ClipboardViewModel;
                 if (vm != null)
                 {
                     var parentView = FindParent<ClipboardView>(this);
@@ -45,7 +45,7 @@ namespace PrisaTo.UserControls
             if (DataContext is ClipboardItemViewModel itemVM)
             {
                 var lb = FindParent<ListBox>(this);
-                var vm = (lb as FrameworkElement)?.DataContext as ClipboardViewModel;
+                var vm = lb?.DataContext as ClipboardViewModel;
                 if (vm != null && vm.CopyItemCommand.CanExecute(itemVM))
                 {
                     // A copy that is still running is not started again, so repeated clicks do not
@@ -66,7 +66,7 @@ namespace PrisaTo.UserControls
             if (DataContext is ClipboardItemViewModel itemVM)
             {
                 var lb = FindParent<ListBox>(this);
-                var vm = (lb as FrameworkElement)?.DataContext as ClipboardViewModel;
+                var vm = lb?.DataContext as ClipboardViewModel;
                 if (vm != null && vm.DeleteItemCommand.CanExecute(itemVM))
                 {
                     vm.DeleteItemCommand.Execute(itemVM);

@@ -212,7 +212,7 @@ namespace PrisaTo.ViewModels
                 // Copying rereads the full text from FilePath.
                 var displayText = fullText.Length <= maxLength
                     ? fullText
-                    : fullText.Substring(0, maxLength) ?? "";
+                    : fullText.Substring(0, maxLength);
 
                 return new ClipboardData
                 {
@@ -449,8 +449,7 @@ namespace PrisaTo.ViewModels
                     // instead.
                     return item.Text ?? string.Empty;
                 }
-                string text = File.ReadAllText(item.FilePath);
-                return text;
+                return File.ReadAllText(item.FilePath);
             }
             catch (Exception ex)
             {
@@ -544,7 +543,7 @@ namespace PrisaTo.ViewModels
                             // SetDataObject with copy set to true places the data on the system
                             // clipboard, so disposing the bitmap at the end of this scope leaves
                             // the copied data in place.
-                            using var bmp = (System.Drawing.Bitmap)System.Drawing.Image.FromFile(item.FilePath);
+                            using var bmp = System.Drawing.Image.FromFile(item.FilePath);
                             Clipboard.SetDataObject(bmp, true);
                             success = true;
                         }
